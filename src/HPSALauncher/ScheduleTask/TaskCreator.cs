@@ -1,5 +1,6 @@
 using System;
 using IXVEVO.SupportFramework.Common.Utilities;
+using TaskScheduler;
 
 namespace HPSALauncher.ScheduleTask
 {

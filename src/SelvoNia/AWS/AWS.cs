@@ -1,6 +1,6 @@
-using HP.SupportFramework.Common.Security;
-using HP.SupportFramework.Common.Utilities;
-using HP.SupportFramework.ServiceManager.Utilities;
+using IXVEVO.SupportFramework.Common.Security;
+using IXVEVO.SupportFramework.Common.Utilities;
+using IXVEVO.SupportFramework.ServiceManager.Utilities;
 using SelvoNia.Utils;
 using Microsoft.Win32;
 using System;
@@ -180,7 +180,7 @@ namespace SelvoNia.AWS
                 }
             }
         }
-        public static string WebPost(String requestData, String apiName, bool isNewStateAPI, String host = "")
+        public static string WebPost(String requestData, String apiName, bool isNewStateAPI = true, String host = "")
         {
             HttpWebResponse response = null;
             Stream stream = null;

@@ -268,6 +268,13 @@ namespace SelvoNia.CCUx
         public const int FullScan = 0;
         public const int CachedList = 1;
 
+        public class DiagnosticAction
+        {
+            public const int QuitTest = QuitActionID;
+            public const int CancelTest = CancelActionID;
+            public const int SetupPrinter = (int)PrinterDiagnosticActionID.InstallPrinterDevice;
+        }
+
         public enum DiagnosticID
         {
             DeviceDiscovery = 0,

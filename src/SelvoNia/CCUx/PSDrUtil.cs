@@ -4,7 +4,7 @@ using System.Diagnostics;
 using Hp.PrintScanDoctor;
 using Hp.PrintScanDoctor.Enums;
 using IXVEVO.SupportAssistant.Engine.Utils;
-using HP.SupportFramework.Common.Utilities;
+using IXVEVO.SupportFramework.Common.Utilities;
 using System.Threading;
 using System.Threading.Tasks;
 using SelvoNia.Utils;

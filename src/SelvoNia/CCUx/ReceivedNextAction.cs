@@ -1,4 +1,4 @@
-using HP.SupportFramework.Common.Utilities;
+using IXVEVO.SupportFramework.Common.Utilities;
 using Hp.PrintScanDoctor;
 using Hp.PrintScanDoctor.Enums;
 using SelvoNia.AWS;
@@ -524,7 +524,7 @@ namespace SelvoNia.CCUx
 
                     //check if device is online and capture its ip address
                     string printerOfflineResponse = String.Empty;
-                    hpDevice = psdrUtil.IsPrinterOnline(this.Sn, cancelToken, out printerOfflineResponse);
+                    hpDevice = psdrUtil.IsPrinterOnline(this.Sn, cancelToken, ref printerOfflineResponse);
 
                     // check if device supports LEDM
                     DeviceClass device = null;
@@ -539,11 +539,11 @@ namespace SelvoNia.CCUx
                             // The address is captured only for WiFi devices; the printer install
                             // step below needs it.
                             address = DeviceDetection.GetIPV4Address(hpDevice);
-                            responseCode = psdrUtil.IsDeviceSupportsLedm(address, cancelToken, out responseReason);
+                            responseCode = psdrUtil.IsDeviceSupportsLedm(address, cancelToken, ref responseReason);
                         }
                         else if (hpDevice.Connection == DeviceConnection.USB)
                         {
-                            responseCode = psdrUtil.IsDeviceSupportsLedm(hpDevice.ProductId, cancelToken, out responseReason);
+                            responseCode = psdrUtil.IsDeviceSupportsLedm(hpDevice.ProductId, cancelToken, ref responseReason);
                         }
 
                         if (responseCode != DeviceLedmSupport.DeviceLedmSupport_Success)
@@ -560,7 +560,8 @@ namespace SelvoNia.CCUx
                         device = psdrUtil.IsUSBPrinterConnected(Sn);
                         if (device != null)
                         {
-                            var resCode = psdrUtil.IsDeviceSupportsLedm(GetPID(device.VidPid), cancelToken, out string resReason);
+                            string resReason = string.Empty;
+                            var resCode = psdrUtil.IsDeviceSupportsLedm(GetPID(device.VidPid), cancelToken, ref resReason);
                             if (resCode != DeviceLedmSupport.DeviceLedmSupport_Success)
                             {
                                 statusReported = true;
@@ -919,8 +920,8 @@ namespace SelvoNia.CCUx
                     // actions: 0% is posted, the loop never runs and no results are sent.
                     if (this.ActionList == null)
                     {
-                        actionIds.Add(CCUxCommon.WindowsUpdateDiagAction.WindowsUpdateInfo);
-                        actionIds.Add(CCUxCommon.WindowsUpdateDiagAction.WindowsUpdateStatus);
+                        actionIds.Add((int)CCUxCommon.WindowsUpdatesDiagnosticsActionID.CriticalAndImportantDriversCheck);
+                        actionIds.Add((int)CCUxCommon.WindowsUpdatesDiagnosticsActionID.PrinterDriverCheck);
                     }
                     else
                     {

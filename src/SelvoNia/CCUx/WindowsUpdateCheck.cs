@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using HP.SupportFramework.Common.Utilities;
+using IXVEVO.SupportFramework.Common.Utilities;
 using Microsoft.Win32;
 using PSD = SelvoNia.CCUx.PSDrUtil;
 using WUAPI = WUApiLib;
@@ -47,7 +47,7 @@ namespace SelvoNia.CCUx
                 bool isWindowsUpdatesTaskCompleted;
                 WUAPI.ISearchResult searchResult = null;
                 string searchCriteria = "Type='Driver'";
-                if (wuActionID == (int)CCUxCommon.WindowsUpdatesDiagnosticsActionID.GetSpecifiedPrinterUpdates)
+                if (wuActionID == (int)CCUxCommon.WindowsUpdatesDiagnosticsActionID.PrinterDriverCheck)
                 {
                     //Get DeviceInstance
                     string deviceState = GetDeviceInstance(serialNumber, cancelToken);
@@ -128,7 +128,7 @@ namespace SelvoNia.CCUx
                 }
                 // For this action only updates with Critical or Important severity (ignoring case)
                 // are kept; updates with no severity are dropped.
-                if (wuActionID == (int)CCUxCommon.WindowsUpdatesDiagnosticsActionID.WindowsUpdatesEnabled)
+                if (wuActionID == (int)CCUxCommon.WindowsUpdatesDiagnosticsActionID.CriticalAndImportantDriversCheck)
                 {
                     foreach (WUAPI.IUpdate update in searchResult.Updates)
                     {

@@ -24,7 +24,7 @@ namespace SelvoNia.Utils
         {
             // Detects a 64-bit OS by the presence of the 32-bit system folder on the system drive,
             // so it works the same from a 32-bit or a 64-bit process.
-            return File.Exists(System.IO.Path.GetPathRoot(Environment.SystemDirectory) + @"windows\syswow64\notepad.exe");
+            return !string.IsNullOrEmpty(Environment.SystemDirectory) && File.Exists(System.IO.Path.GetPathRoot(Environment.SystemDirectory) + @"windows\syswow64\notepad.exe");
         }
 
         public static bool Is64BitProcess

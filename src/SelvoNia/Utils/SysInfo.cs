@@ -3,7 +3,7 @@ using System.CodeDom.Compiler;
 using System.Management;
 using Microsoft.Win32;
 using System.Globalization;
-using HP.SupportFramework.Common.Utilities;
+using IXVEVO.SupportFramework.Common.Utilities;
 
 namespace SelvoNia.Utils
 {

@@ -6,7 +6,7 @@ namespace HPSALauncher
 {
     class Program
     {
-        private const string Description = "Starts a IXVEVO Support Assistant program through the Task Scheduler.";
+        private const string Description = "Starts an IXVEVO Support Assistant program through the Task Scheduler.";
 
         /// <summary>
         /// HPSALauncher.exe &lt;exePath&gt; [arguments]: registers, starts and removes an instant task.

@@ -133,6 +133,7 @@ namespace Hp.PrintScanDoctor
                 request.RaiseUpdateDriverResponse(update);
                 response.Result = PsdrInstallResult.Success;
                 response.PrintQueueName = printer.PrintQueueName;
+                response.Message = "Installed the print queue " + printer.PrintQueueName;
             }
             response.TimeElapsed = sw.Elapsed.ToString();
             return response;

@@ -66,6 +66,20 @@ namespace SelvoNia.Tests
             Registry.LocalMachine.DeleteSubKeyTree(subKey, false);
         }
 
+        /// <summary>
+        /// Runs the first diagnose of an action batch as CCUxUtil does, in a session of its own,
+        /// and returns that session's requests once it is complete.
+        /// </summary>
+        public List<string> RunDiagnose(string batch)
+        {
+            SelvoNia.Utils.CommandLineParser.SessionId = "d-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            SelvoNia.Utils.CommandLineParser.LC = "en-US";
+            SelvoNia.CCUx.ReceivedNextAction.Diagnose diag = IXVEVO.SupportAssistant.Engine.Utils.SerializeUtil.Deserialize<SelvoNia.CCUx.ReceivedNextAction>(batch).DiagList[0];
+            diag.RunAsync();
+            Assert.True(WaitFor(diag.IsComplete, 60));
+            return Requests(SelvoNia.Utils.CommandLineParser.SessionId);
+        }
+
         public static bool WaitFor(Func<bool> condition, int seconds)
         {
             Stopwatch sw = Stopwatch.StartNew();

@@ -68,6 +68,15 @@ namespace SelvoNia.Tests
         }
 
         [Fact]
+        public void TestsOnlyForAPrinterWithoutAQueue_PostTheQueueLookupAndEnd()
+        {
+            List<string> requests = _fixture.RunDiagnose("{\"DiagList\":[{\"Id\":1,\"CheckInterval\":2,\"Sn\":\"NOQUEUE123\",\"ActionList\":[{\"Id\":3}]}]}");
+
+            Assert.Contains("\"Name\":\"RetrievePrintQueueName\"", Results(requests));
+            Assert.Equal(new[] { 0, 100 }, Progress(requests));
+        }
+
+        [Fact]
         public void UnknownSerialNumber_IsReportedOffline()
         {
             List<string> requests = _fixture.RunDiagnose("{\"DiagList\":[{\"Id\":1,\"CheckInterval\":2,\"Sn\":\"NOSUCHSN12\"}]}");

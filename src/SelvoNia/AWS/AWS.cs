@@ -254,9 +254,10 @@ namespace SelvoNia.AWS
                 var requestBytes = Encoding.UTF8.GetBytes(requestData);
                 webRequest.ContentLength = requestBytes.Length;
 
-                var requestStream = webRequest.GetRequestStream();
-                requestStream.Write(requestBytes, 0, requestBytes.Length);
-                requestStream.Close();
+                using (var requestStream = webRequest.GetRequestStream())
+                {
+                    requestStream.Write(requestBytes, 0, requestBytes.Length);
+                }
 
                 // Non-success HTTP status codes raise a WebException here, so callers get an empty
                 // string for them as well as for network failures.

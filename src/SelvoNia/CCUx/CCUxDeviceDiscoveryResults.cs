@@ -165,6 +165,7 @@ namespace SelvoNia.CCUx
                 if (localDeviceRoot != null)
                 {
                     string localLCRemovedStr = (string)localDeviceRoot.GetValue("Active", "False");
+                    localDeviceRoot.Close();
                     if (string.Compare(localLCRemovedStr, "True", true) == 0)
                     {
                         activeStr = "True";
@@ -264,6 +265,7 @@ namespace SelvoNia.CCUx
                     if (localDeviceRoot != null)
                     {
                         sn = (string)localDeviceRoot.GetValue("FullSerialNumber", string.Empty);
+                        localDeviceRoot.Close();
                     }
                 }
 

@@ -132,7 +132,9 @@ namespace SelvoNia.CCUx
             }
             catch (Exception e)
             {
-                // Any exception ends polling. The error is recorded in the report status.
+                // Any exception ends polling: the timeout timer stops, running diagnostics are
+                // cancelled, and the error is recorded in the report status.
+                ExitHandler();
                 IISReport.SetStatus(IISReport.OverallStatus.UnhandledException);
                 IISReport.SetError(e.Message);
                 if (DebugLog.IsDebug)

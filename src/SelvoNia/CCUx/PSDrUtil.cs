@@ -330,9 +330,10 @@ namespace SelvoNia.CCUx
 			try
 			{
         PsdrTestResponse testResponse = null;
+        bool testFailed = false;
         // The inner catch keeps a failure of RunSingleTest inside the task, so Wait returns true
-        // and the outcome is decided by the null check on testResponse rather than by an
-        // AggregateException.
+        // and the outcome is decided by testFailed and the null check on testResponse rather
+        // than by an AggregateException.
         Task testTask = Task.Run(() =>  // Need this try-catch block in case printer offline
           {
             try
@@ -354,10 +355,9 @@ namespace SelvoNia.CCUx
             }
             catch (Exception ex)
             {
-              // This write and the one below run on the worker thread and can overlap with the
-              // timeout path that also sets status and result.
-              IISReport.SetStatus(IISReport.OverallStatus.PrinterDiagnostics_Failed);
-              result = new DiagnosticResult(testID, Hp.PrintScanDoctor.Enums.DiagnoseResult.DiagnoseError);
+              // Only this flag is written here; status and result are set below, and only when
+              // the task finished within the timeout.
+              testFailed = true;
               if (DebugLog.IsDebug)
               {
                 DebugLog.LogDebugMessage("PSDrUtil - RunPSDrTest() - Exception from " + testID + " task: " + ex.Message);
@@ -366,16 +366,21 @@ namespace SelvoNia.CCUx
 
           }, cancelToken);
 				// Wait returns false when the timeout elapses first; the worker task is not
-				// stopped and keeps running in the background, so its later writes to testResponse
-				// or result can land after this method has returned.
+				// stopped and keeps running in the background, but its testResponse and testFailed
+				// are read only when it finished in time.
 				if (testTask.Wait(_singleTestTimeout, cancelToken))
         {
           if (DebugLog.IsDebug)
           {
             DebugLog.LogDebugMessage("PSDrUtil - RunPSDrTest() - " + testID + " test completed.");
           }
-          // A task that threw inside its own catch leaves testResponse null and result set to
-          // DiagnoseError, so the ?? keeps that error instead of returning null.
+          // A task that threw inside its own catch leaves testResponse null and testFailed set,
+          // so result is DiagnoseError and the ?? keeps that error instead of returning null.
+          if (testFailed)
+          {
+            IISReport.SetStatus(IISReport.OverallStatus.PrinterDiagnostics_Failed);
+            result = new DiagnosticResult(testID, Hp.PrintScanDoctor.Enums.DiagnoseResult.DiagnoseError);
+          }
           result = ConvertToDiagnosticResult(testResponse) ?? result;
         }
         else

@@ -350,10 +350,9 @@ namespace SelvoNia.CCUx
                         {
                             DebugLog.LogDebugMessage("ReceivedNextAction - DeviceDiscoveryHandler() - time elapsed for device discovery: " + sw.Elapsed);
                         }
-                        // Elapsed.Seconds is the seconds part of the TimeSpan (0–59), not the
-                        // total. For example, a scan of 1 minute 5 seconds reports 5.
+                        // The whole scan time in seconds: a scan of 1 minute 5 seconds reports 65.
                         deviceDiscoveryResults =
-                            new DeviceDiscoveryResults(CCUxCommon.DeviceDiscoveryActionID.FullScan, sw.Elapsed.Seconds, detector.GetWiFiDetectedPrinterModelNameList());
+                            new DeviceDiscoveryResults(CCUxCommon.DeviceDiscoveryActionID.FullScan, (int)sw.Elapsed.TotalSeconds, detector.GetWiFiDetectedPrinterModelNameList());
                     }
                     else
                     {
@@ -384,7 +383,7 @@ namespace SelvoNia.CCUx
                                 DebugLog.LogDebugMessage("ReceivedNextAction - DeviceDiscoveryHandler() - time elapsed for device discovery: " + sw.Elapsed);
                             }
                             deviceDiscoveryResults =
-                                new DeviceDiscoveryResults(CCUxCommon.DeviceDiscoveryActionID.FullScan, sw.Elapsed.Seconds, detector.GetWiFiDetectedPrinterModelNameList());
+                                new DeviceDiscoveryResults(CCUxCommon.DeviceDiscoveryActionID.FullScan, (int)sw.Elapsed.TotalSeconds, detector.GetWiFiDetectedPrinterModelNameList());
                         }
                         else
                         {
@@ -723,12 +722,25 @@ namespace SelvoNia.CCUx
                     StateAPIUtil.SendDiagnosticProgress(taskProgress);
                 }
 
-                // This ends the job without a further results upload. Results were already sent in
-                // the install branch when it forced 100; if no install was requested, the queue
-                // lookup result is not uploaded.
+                // This ends the job. Results were already sent in the install branch when it
+                // forced 100; if no install was requested, the queue lookup result is uploaded here
+                // and the job ends at 100.
                 if (string.IsNullOrEmpty(printQueueName))
                 {
                     IISReport.SetStatus(IISReport.OverallStatus.IdentifyPrinter_Failed);
+                    if (!installPrinterDevice)
+                    {
+                        while (!cancelToken.IsCancellationRequested && !StateAPIUtil.SendResultsData(psdrDiagnosticResults))
+                        {
+                            Thread.Sleep(5000);
+                        }
+
+                        if (!cancelToken.IsCancellationRequested)
+                        {
+                            taskProgress.OverallProgress = 100;
+                            StateAPIUtil.SendDiagnosticProgress(taskProgress);
+                        }
+                    }
                     return;
                 }
                 else

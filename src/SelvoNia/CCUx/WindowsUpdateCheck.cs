@@ -207,13 +207,15 @@ namespace SelvoNia.CCUx
             }
             // The queue name is added to the registry path as it is, so a queue with no PnPData
             // subkey gives null here.
-            RegistryKey rKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Printers\\" +
-                printQueueName + "\\PnPData", false);
-            if (rKey != null)
+            using (RegistryKey rKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Printers\\" +
+                printQueueName + "\\PnPData", false))
             {
-                // A missing value gives the empty-string default, which the caller treats as no
-                // device.
-                return (string)rKey.GetValue("DeviceInstanceId", string.Empty);
+                if (rKey != null)
+                {
+                    // A missing value gives the empty-string default, which the caller treats as no
+                    // device.
+                    return (string)rKey.GetValue("DeviceInstanceId", string.Empty);
+                }
             }
             return string.Empty;
         }

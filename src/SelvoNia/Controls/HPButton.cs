@@ -16,6 +16,8 @@ namespace SelvoNia.Controls
         private Color hpRedNormal = ColorTranslator.FromHtml("#FFD7410B");
         private Color hpRedHiLite = ColorTranslator.FromHtml("#C1401A");
         private Color linkColor = ColorTranslator.FromHtml("#007DBA");
+        private Font normalFont = new Font(new FontFamily("Arial"), 9.75F, FontStyle.Bold);
+        private Font linkFont = new Font(new FontFamily("Arial"), 9.75F, FontStyle.Regular);
         private bool _IsRedButton;
         private bool _IsLinkButton;
         private bool _gotFocus;
@@ -55,7 +57,7 @@ namespace SelvoNia.Controls
 
         private void SeLinkColor()
         {
-            this.Font = new Font(new FontFamily("Arial"), 9.75F, FontStyle.Regular);
+            this.Font = linkFont;
             this.BackColor = Color.White;
             this.Cursor = Cursors.Hand;
             this.Invalidate();
@@ -75,7 +77,7 @@ namespace SelvoNia.Controls
 
             SetNormalColor();
 
-            this.Font = new System.Drawing.Font(new System.Drawing.FontFamily("Arial"), 9.75F, System.Drawing.FontStyle.Bold);
+            this.Font = normalFont;
         }
 
         /// <summary>
@@ -135,6 +137,7 @@ namespace SelvoNia.Controls
             // the two offset rectangles leave empty, so those corners look rounded.
             g.FillEllipse(buttonBrush, this.Width - shadowSize*2, 0, shadowSize*2, shadowSize*2);
             g.FillEllipse(buttonBrush, 0, this.Height - shadowSize * 2, shadowSize*2, shadowSize*2);
+            buttonBrush.Dispose();
 
             // draw text
             SolidBrush blackBrush = IsLinkButton ? new SolidBrush(linkColor) : new SolidBrush(Color.White);
@@ -143,6 +146,7 @@ namespace SelvoNia.Controls
             // others in white.
             g.DrawString(this.Text, this.Font, blackBrush, (float)(this.Width / 2) - (float)(textSize.Width / 2),//x
                 (float)(this.Height / 2) - (float)(textSize.Height / 2));
+            blackBrush.Dispose();
 
         }
 
@@ -168,7 +172,7 @@ namespace SelvoNia.Controls
         private void SetNormalColor()
         {
             _IsLinkButton = false;
-            this.Font = new System.Drawing.Font(new System.Drawing.FontFamily("Arial"), 9.75F, System.Drawing.FontStyle.Bold);
+            this.Font = normalFont;
             if (this.Enabled)
             {
                 this.BackColor = _IsRedButton ? hpRedNormal : hpBlueNormal;

@@ -48,11 +48,12 @@ namespace SelvoNia.DeviceDiscovery
             if (key != null)
             {
                 string HPEWSIPAddress = (string)key.GetValue("HPEWSIPAddress");
+                key.Close();
                 if (!string.IsNullOrEmpty(HPEWSIPAddress))
                 {
                     foreach (DeviceClass device in discoveredDevices)
                     {
-                        if (HPEWSIPAddress.Contains(device.IpAddress))
+                        if (string.Compare(HPEWSIPAddress, device.IpAddress, true) == 0)
                         {
                             if (DebugLog.IsDebug)
                             {
@@ -232,6 +233,7 @@ namespace SelvoNia.DeviceDiscovery
                 HardAddressInfo result = new HardAddressInfo();
                 result.IPAddress = (string)key.GetValue("IPAddress");
                 result.HostName = (string)key.GetValue("HostName");
+                key.Close();
                 if (DebugLog.IsDebug)
                 {
                     DebugLog.LogDebugMessage("DeviceDetectionProxy - GetDefaultPrinterAddressAsync() - IPAddress : " + result.IPAddress, DebugLog.IndentType.None);
@@ -302,6 +304,7 @@ namespace SelvoNia.DeviceDiscovery
                 if (registryKey != null)
                 {
                     str = (string)registryKey.GetValue("Device");
+                    registryKey.Close();
                 }
                 if (DebugLog.IsDebug)
                 {

@@ -26,6 +26,8 @@ namespace SelvoNia.DeviceDiscovery
         private List<string> _wifiDetectedPrinterModelNameList;
         private List<DeviceClass> _allDiscoveredDevices;
         private int _discoveryTimeout = 150;
+        private readonly object _discoveryLock = new object();
+        private bool _discoveryTimedOut;
         private USBPrinterDetecter _USBPrinterDetecter = new USBPrinterDetecter();
 
         public DeviceDetection()
@@ -46,8 +48,7 @@ namespace SelvoNia.DeviceDiscovery
             {
                 // The timeout is _discoveryTimeout seconds converted to milliseconds: 150 * 1000 =
                 // 150000 ms, which is 2.5 minutes. When the wait times out, the task keeps running
-                // in the background, and its results are not read below because
-                // _discoveredOnlineDevices is only read after this point.
+                // in the background, and _discoveryTimedOut makes it drop its late results.
                 bool result = Task.Run(() => { DiscoverOnlinePrinters(); }, cancelToken).Wait(_discoveryTimeout * 1000, cancelToken);
 
                 if (DebugLog.IsDebug)
@@ -63,6 +64,10 @@ namespace SelvoNia.DeviceDiscovery
                 }
                 else // task timed out
                 {
+                    lock (_discoveryLock)
+                    {
+                        _discoveryTimedOut = true;
+                    }
                     SelvoNia.Utils.IISReport.SetStatus(SelvoNia.Utils.IISReport.OverallStatus.DeviceDiscovery_Timeout);
                 }
             }
@@ -159,7 +164,7 @@ namespace SelvoNia.DeviceDiscovery
 
         /// <summary>
         /// This runs on a worker thread. It publishes its results only through the two fields,
-        /// which stay null when the call returns null or throws.
+        /// which stay null when the call returns null or throws, or ends after the timeout.
         /// </summary>
         private void DiscoverOnlinePrinters()
         {
@@ -171,10 +176,13 @@ namespace SelvoNia.DeviceDiscovery
                 PrintScanDoctor printScanDoctor = new PrintScanDoctor();
                 PsdrDeviceDetectionResponse result = printScanDoctor.DiscoverOnlinePrinters();
 
-                if (result != null)
+                lock (_discoveryLock)
                 {
-                    _discoveredOnlineDevices = result.DetectedDeviceList;
-                    _wifiDetectedPrinterModelNameList = result.PrinterModelNameList;
+                    if (result != null && !_discoveryTimedOut)
+                    {
+                        _discoveredOnlineDevices = result.DetectedDeviceList;
+                        _wifiDetectedPrinterModelNameList = result.PrinterModelNameList;
+                    }
                 }
 
                 stopWatch.Stop();
@@ -261,6 +269,7 @@ namespace SelvoNia.DeviceDiscovery
                 // The value uses the invariant culture, so the date is always eight digits, for
                 // example 20240315, whatever the locale.
                 hkSubKey.SetValue("DevicesScanned", DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
+                hkSubKey.Close();
             }
             catch (Exception e)
             {
@@ -358,6 +367,7 @@ namespace SelvoNia.DeviceDiscovery
                     // remove these values if the devices becomes visible again
                     hkDevice.DeleteValue("IsRemovedProfile", false);
                     hkDevice.DeleteValue("IsRemoved", false);
+                    hkDevice.Close();
                 }
                 catch (Exception e)
                 {
@@ -367,6 +377,7 @@ namespace SelvoNia.DeviceDiscovery
                     }
                 }
             }
+            hkSubKey.Close();
 
         }
 
@@ -544,6 +555,7 @@ namespace SelvoNia.DeviceDiscovery
                 }
 
                 RegistryKey hkDevice = hkSubKey.OpenSubKey(serialNumber);
+                hkSubKey.Close();
 
                 if (hkDevice == null)
                 {
@@ -551,6 +563,7 @@ namespace SelvoNia.DeviceDiscovery
                 }
 
                 string PIDSRetry = (string)hkDevice.GetValue("PIDSRetry", string.Empty);
+                hkDevice.Close();
 
                 if (DebugLog.IsDebug)
                 {
@@ -608,6 +621,7 @@ namespace SelvoNia.DeviceDiscovery
                 {
                     hkDevice = hkSubKey.CreateSubKey(serialNumber);
                 }
+                hkSubKey.Close();
 
                 // Get and save PID values
 
@@ -726,6 +740,7 @@ namespace SelvoNia.DeviceDiscovery
                         hkDevice.SetValue("SoftwareLink", pidDeviceInfo.SupportLink);
                     }                    
                 }
+                hkDevice.Close();
             }
             catch (Exception e)
             {
@@ -740,17 +755,17 @@ namespace SelvoNia.DeviceDiscovery
         {
             if (string.IsNullOrEmpty(audience))
             {
-                // When the audience is missing, line codes in this list map to "com" and every
-                // other line code maps to "cons".
+                // When the audience is missing, line codes in this list map to "cons" and every
+                // other line code maps to "com".
                 List<string> consumerPLC = new List<string> { "5U", "5X", "6U", "6X", "7F", "8J", "AN", "FD", "TA", "FF", "TB" };
 
                 if (consumerPLC.Contains(SysInfo.ProductLineCode))
                 {
-                    audience = "com";
+                    audience = "cons";
                 }
                 else
                 {
-                    audience = "cons";
+                    audience = "com";
                 }
             }
 
@@ -789,24 +804,27 @@ namespace SelvoNia.DeviceDiscovery
                 // Although this opens the parent key read-only, each device subkey below is
                 // reopened writable. Any exception stops the loop without a message, which can
                 // leave some devices still marked active.
-                RegistryKey hkSubKey = hkLM.OpenSubKey(CommonUtils.LocalDevicesRegPath);
-
-                if (hkSubKey == null)
+                using (RegistryKey hkSubKey = hkLM.OpenSubKey(CommonUtils.LocalDevicesRegPath))
                 {
-                    return;
-                }
+                    if (hkSubKey == null)
+                    {
+                        return;
+                    }
 
-                string[] allSubKeyNames = hkSubKey.GetSubKeyNames();
+                    string[] allSubKeyNames = hkSubKey.GetSubKeyNames();
 
-                if (allSubKeyNames == null || allSubKeyNames.Length == 0)
-                {
-                    return;
-                }
+                    if (allSubKeyNames == null || allSubKeyNames.Length == 0)
+                    {
+                        return;
+                    }
 
-                foreach (string subKeyName in allSubKeyNames)
-                {
-                    RegistryKey hkDevice = hkSubKey.OpenSubKey(subKeyName, true);
-                    hkDevice.SetValue("Active", "False");
+                    foreach (string subKeyName in allSubKeyNames)
+                    {
+                        using (RegistryKey hkDevice = hkSubKey.OpenSubKey(subKeyName, true))
+                        {
+                            hkDevice.SetValue("Active", "False");
+                        }
+                    }
                 }
             }
             catch (Exception)

@@ -74,6 +74,7 @@ namespace SelvoNia.Utils
                         {
                             DebugLog.LogDebugMessage("CommonUtils - InstallWithHPSA9 - " + hpsaKey.Name + "\\Version = " + hpsaVersion);
                         }
+                        hpsaKey.Close();
 
                         if (!string.IsNullOrEmpty(hpsaVersion))
                         {
@@ -114,6 +115,7 @@ namespace SelvoNia.Utils
 
             string hpsaVersion = (string)hpsaKey.GetValue(@"Version", string.Empty);
             string hpsaPath = (string)hpsaKey.GetValue(@"Path", string.Empty);
+            hpsaKey.Close();
             // Returns true only when the key, a Path value with HPSF.exe inside it, and a
             // non-empty Version all exist.
             if (!string.IsNullOrEmpty(hpsaPath))

@@ -55,14 +55,13 @@ namespace SelvoNia.Utils
              
              try
              {
-                 // All parameters go in the query string of a GET request, and no value is
-                 // URL-encoded, so an '&', '#' or space in a value changes how the request is
-                 // read.
+                 // All parameters go in the query string of a GET request. Each text value is
+                 // URL-encoded, so an '&', '#' or space stays part of its value.
                  WebRequest request = WebRequest.Create(reportApiUrl + parameters);
                  // Ten-second timeout, so an unreachable server delays the caller by at most about
                  // that long per send.
                  request.Timeout = 10000;
-                 request.GetResponse();
+                 request.GetResponse().Close();
              }
              catch (Exception ex)
              {
@@ -144,10 +143,10 @@ namespace SelvoNia.Utils
             try
             {
                 StringBuilder reportParameters = new StringBuilder();
-                reportParameters.Append("?SessionId="+CommandLineParser.SessionId);
+                reportParameters.Append("?SessionId="+WebUtility.UrlEncode(CommandLineParser.SessionId));
                 reportParameters.Append("&Version=" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
                 reportParameters.Append("&OS=" + IISReport.OSVersionString);
-                reportParameters.Append("&UUID=" + IISReport.GetUUID());
+                reportParameters.Append("&UUID=" + WebUtility.UrlEncode(IISReport.GetUUID()));
 
                 string product = SysInfo.ProductNumber;
                 // Only the part before '#' is sent, for example "ABC1234#ABA" is sent as
@@ -156,19 +155,19 @@ namespace SelvoNia.Utils
                 {
                     product = product.Substring(0, product.IndexOf(@"#"));
                 }
-                reportParameters.Append("&Product=" + product);
+                reportParameters.Append("&Product=" + WebUtility.UrlEncode(product));
                 reportParameters.Append("&IsHP=" + (SysInfo.IsHPMachine ? "1" : "0"));
-                reportParameters.Append("&LC=" + CommandLineParser.LC);
-                reportParameters.Append("&CC=" + CommandLineParser.CC);
-                reportParameters.Append("&SSF=" + IISReport.GetSSFVersion());
-                reportParameters.Append("&HPSA=" + IISReport.GetHPSAVersion());
-                reportParameters.Append("&Source=" + CommandLineParser.Source);
-                reportParameters.Append("&Context=" + CommandLineParser.Context);
+                reportParameters.Append("&LC=" + WebUtility.UrlEncode(CommandLineParser.LC));
+                reportParameters.Append("&CC=" + WebUtility.UrlEncode(CommandLineParser.CC));
+                reportParameters.Append("&SSF=" + WebUtility.UrlEncode(IISReport.GetSSFVersion()));
+                reportParameters.Append("&HPSA=" + WebUtility.UrlEncode(IISReport.GetHPSAVersion()));
+                reportParameters.Append("&Source=" + WebUtility.UrlEncode(CommandLineParser.Source));
+                reportParameters.Append("&Context=" + WebUtility.UrlEncode(CommandLineParser.Context));
                 reportParameters.Append("&Diags=" + IISReport.GetDiags());
                 reportParameters.Append("&Status=" + IISReport._status);
                 if (!string.IsNullOrEmpty(_error))
                 {
-                    reportParameters.Append("&Error=" + IISReport._error);
+                    reportParameters.Append("&Error=" + WebUtility.UrlEncode(IISReport._error));
                 }
                 // Ends with a fixed "&end" marker after all other parameters.
                 reportParameters.Append("&end");
@@ -189,10 +188,12 @@ namespace SelvoNia.Utils
         {
             try
             {
-                RegistryKey hpsaKey = Registry.LocalMachine.OpenSubKey(@"Software\" + CommonUtils.Set64BitPath() + @"MellaDor\System Properties");
-                if (null != hpsaKey)
+                using (RegistryKey hpsaKey = Registry.LocalMachine.OpenSubKey(@"Software\" + CommonUtils.Set64BitPath() + @"MellaDor\System Properties"))
                 {
-                    return hpsaKey.GetValue("UUID", "").ToString();
+                    if (null != hpsaKey)
+                    {
+                        return hpsaKey.GetValue("UUID", "").ToString();
+                    }
                 }
             }
             catch (Exception ex)
@@ -216,10 +217,12 @@ namespace SelvoNia.Utils
                 {
                     registryEntry = @"Software\" + CommonUtils.Set64BitPath() + @"IXVEVO\HPActiveSupport";
                 }
-                RegistryKey hpsaKey = Registry.LocalMachine.OpenSubKey(registryEntry);
-                if (null != hpsaKey)
+                using (RegistryKey hpsaKey = Registry.LocalMachine.OpenSubKey(registryEntry))
                 {
-                    return hpsaKey.GetValue("Version", "").ToString();
+                    if (null != hpsaKey)
+                    {
+                        return hpsaKey.GetValue("Version", "").ToString();
+                    }
                 }
 
             }
@@ -239,10 +242,12 @@ namespace SelvoNia.Utils
         {
             try
             {
-                RegistryKey hpssfKey = Registry.LocalMachine.OpenSubKey(@"Software\" + CommonUtils.Set64BitPath() + @"MellaDor\HPSSF");
-                if (null != hpssfKey)
+                using (RegistryKey hpssfKey = Registry.LocalMachine.OpenSubKey(@"Software\" + CommonUtils.Set64BitPath() + @"MellaDor\HPSSF"))
                 {
-                    return hpssfKey.GetValue("Version", "").ToString();
+                    if (null != hpssfKey)
+                    {
+                        return hpssfKey.GetValue("Version", "").ToString();
+                    }
                 }
 
             }

@@ -114,30 +114,33 @@ namespace SelvoNia.Utils
                 try
                 {
                     // get info from BIOS FIRST
-                    foreach (ManagementObject wmiObj in WmiCall("wmi", "Select * from MS_SystemInformation"))
+                    using (ManagementObjectCollection wmiObjects = WmiCall("wmi", "Select * from MS_SystemInformation"))
                     {
-                        // get PN
-                        if (string.IsNullOrEmpty(ProductNumber))
+                        foreach (ManagementObject wmiObj in wmiObjects)
                         {
-                            // A missing SystemSKU makes ToString throw. The catch below then also
-                            // skips the product line for this row.
-                            ProductNumber = wmiObj["SystemSKU"].ToString();
-                            if (DebugLog.IsDebug)
-                                DebugLog.LogDebugMessage("product: " + ProductNumber);
-                        }
-                        // get PL
-                        if (string.IsNullOrEmpty(ProductLineCode))
-                        {
-                            String sysFamily = wmiObj["SystemFamily"].ToString();
-                            if (DebugLog.IsDebug)
-                                DebugLog.LogDebugMessage("SystemFamily: " + sysFamily);
-                            if (!string.IsNullOrEmpty(sysFamily))
+                            // get PN
+                            if (string.IsNullOrEmpty(ProductNumber))
                             {
-                                // SystemFamily template "ccccccccccName"
-                                // Where, ccccccccccc is the model number, Name is the Model String
-                                // Extract PL from SystemFamily
-                                if (sysFamily.Length >= 11)
-                                    ProductLineCode = sysFamily.Substring(9, 2);
+                                // A missing SystemSKU makes ToString throw. The catch below then also
+                                // skips the product line for this row.
+                                ProductNumber = wmiObj["SystemSKU"].ToString();
+                                if (DebugLog.IsDebug)
+                                    DebugLog.LogDebugMessage("product: " + ProductNumber);
+                            }
+                            // get PL
+                            if (string.IsNullOrEmpty(ProductLineCode))
+                            {
+                                String sysFamily = wmiObj["SystemFamily"].ToString();
+                                if (DebugLog.IsDebug)
+                                    DebugLog.LogDebugMessage("SystemFamily: " + sysFamily);
+                                if (!string.IsNullOrEmpty(sysFamily))
+                                {
+                                    // SystemFamily template "ccccccccccName"
+                                    // Where, ccccccccccc is the model number, Name is the Model String
+                                    // Extract PL from SystemFamily
+                                    if (sysFamily.Length >= 11)
+                                        ProductLineCode = sysFamily.Substring(9, 2);
+                                }
                             }
                         }
                     }
@@ -153,12 +156,14 @@ namespace SelvoNia.Utils
             {
                 try
                 {
-                    ManagementObjectSearcher myObjectSearch = new ManagementObjectSearcher("root\\CIMV2", "Select * from Win32_ComputerSystemProduct");
-
-                    foreach (ManagementObject wmiObj in myObjectSearch.Get())
+                    using (ManagementObjectSearcher myObjectSearch = new ManagementObjectSearcher("root\\CIMV2", "Select * from Win32_ComputerSystemProduct"))
+                    using (ManagementObjectCollection wmiObjects = myObjectSearch.Get())
                     {
-                        // No break here, so with several rows the last Name wins.
-                        ProductName = wmiObj["Name"].ToString();
+                        foreach (ManagementObject wmiObj in wmiObjects)
+                        {
+                            // No break here, so with several rows the last Name wins.
+                            ProductName = wmiObj["Name"].ToString();
+                        }
                     }
 
                 }
@@ -175,11 +180,14 @@ namespace SelvoNia.Utils
             {
                 try
                 {
-                    foreach (ManagementObject wmiObj in WmiCall("cimv2", "Select * from Win32_BIOS"))
+                    using (ManagementObjectCollection wmiObjects = WmiCall("cimv2", "Select * from Win32_BIOS"))
                     {
-                        SerialNumber = wmiObj["SerialNumber"].ToString();
-                        if (DebugLog.IsDebug)
-                            DebugLog.LogDebugMessage("serial: " + SerialNumber);
+                        foreach (ManagementObject wmiObj in wmiObjects)
+                        {
+                            SerialNumber = wmiObj["SerialNumber"].ToString();
+                            if (DebugLog.IsDebug)
+                                DebugLog.LogDebugMessage("serial: " + SerialNumber);
+                        }
                     }
                 }
                 catch (Exception e)
@@ -196,16 +204,20 @@ namespace SelvoNia.Utils
                 if (overrideID != null)
                 {
                     object uuid = overrideID.GetValue("UUID");
+                    overrideID.Close();
                     // A registry UUID overrides WMI. A missing value becomes "", which lets the
                     // WMI lookup below run.
                     UUID = null == uuid ? "" : uuid.ToString();
                 }
                 if (UUID == "")
                 {
-                    foreach (ManagementObject wmiObj in WmiCall("cimv2", "Select * from Win32_ComputerSystemProduct"))
+                    using (ManagementObjectCollection wmiObjects = WmiCall("cimv2", "Select * from Win32_ComputerSystemProduct"))
                     {
-                        UUID = wmiObj["UUID"].ToString();
-                        break;
+                        foreach (ManagementObject wmiObj in wmiObjects)
+                        {
+                            UUID = wmiObj["UUID"].ToString();
+                            break;
+                        }
                     }
                 }
             }
@@ -219,9 +231,11 @@ namespace SelvoNia.Utils
             // framework version
             try
             {
-                RegistryKey fwKey = Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtils.Set64BitPath() + "Velvito-Packard\\HPSSF");
-                if (null != fwKey)
-                    FrameworkVersion = (String) fwKey.GetValue("Version", string.Empty);
+                using (RegistryKey fwKey = Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtils.Set64BitPath() + "Velvito-Packard\\HPSSF"))
+                {
+                    if (null != fwKey)
+                        FrameworkVersion = (String) fwKey.GetValue("Version", string.Empty);
+                }
             }
             catch (Exception ex)
             {
@@ -234,11 +248,13 @@ namespace SelvoNia.Utils
             {
                 // Which registry path is read depends on HPSADesktopIsInstalled. A non-string
                 // Version value makes the cast throw, and the catch logs it.
-                RegistryKey hpsaKey = CommonUtils.HPSADesktopIsInstalled() ?
+                using (RegistryKey hpsaKey = CommonUtils.HPSADesktopIsInstalled() ?
                     Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtils.Set64BitPath() + "Velvito-Packard\\HPActiveSupport"):
-                    Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtils.Set64BitPath() + "HP\\HPActiveSupport");
-                if (null != hpsaKey)
-                    HPSAVersion = (String)hpsaKey.GetValue("Version", string.Empty);
+                    Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtils.Set64BitPath() + "HP\\HPActiveSupport"))
+                {
+                    if (null != hpsaKey)
+                        HPSAVersion = (String)hpsaKey.GetValue("Version", string.Empty);
+                }
             }
             catch (Exception ex)
             {
@@ -254,14 +270,14 @@ namespace SelvoNia.Utils
                     short chassisType = 0;
                     // Only element 0 of ChassisTypes from the last enclosure row is used. With no
                     // rows, chassisType stays 0, which is in the list below and so gives 5.
-                    ManagementObjectSearcher testObject = new ManagementObjectSearcher(new ObjectQuery("Select ChassisTypes from Win32_SystemEnclosure"));
-                    ManagementObjectCollection objectQuery = testObject.Get();
-                    foreach (ManagementObject preChasis in objectQuery)
+                    using (ManagementObjectSearcher testObject = new ManagementObjectSearcher(new ObjectQuery("Select ChassisTypes from Win32_SystemEnclosure")))
+                    using (ManagementObjectCollection objectQuery = testObject.Get())
                     {
-                        chassisType = (preChasis.Properties["ChassisTypes"].Value as short[])[0];
+                        foreach (ManagementObject preChasis in objectQuery)
+                        {
+                            chassisType = (preChasis.Properties["ChassisTypes"].Value as short[])[0];
+                        }
                     }
-                    testObject.Dispose();
-                    objectQuery.Dispose();
                     // The listed chassis values map to ProductType 5. Any other value leaves -1,
                     // which becomes the default 2 below.
                     switch (chassisType)
@@ -443,15 +459,17 @@ namespace SelvoNia.Utils
             }
         }
         /// <summary>
-        /// The caller enumerates the returned collection. The namespace is appended under
-        /// \\localhost\root\.
+        /// The caller enumerates and disposes the returned collection. The namespace is appended
+        /// under \\localhost\root\.
         /// </summary>
         public static ManagementObjectCollection WmiCall(String nSpace, String query)
         {
             ManagementScope s = new ManagementScope(@"\\localhost\root\" + nSpace);
             ObjectQuery q = new ObjectQuery(query);
-            ManagementObjectSearcher object_searcher = new ManagementObjectSearcher(s, q);
-            return object_searcher.Get();
+            using (ManagementObjectSearcher object_searcher = new ManagementObjectSearcher(s, q))
+            {
+                return object_searcher.Get();
+            }
         }
 
         /// <summary>
@@ -461,13 +479,15 @@ namespace SelvoNia.Utils
         /// </summary>
         private static void GetSystemInfoRegistry()
         {
-            RegistryKey itKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath);
-            if (null == itKey) return;
-            ProductNumber = (String)itKey.GetValue("ProductNumber", string.Empty);
-            ProductName = (String)itKey.GetValue("ProductName", string.Empty);
-            ProductType = Convert.ToInt32((String)itKey.GetValue("ProductType", "-1"));
-            SerialNumber = (String)itKey.GetValue("SerialNumber", string.Empty);
-            ProductLineCode = (String)itKey.GetValue("ProductLineCode", string.Empty);
+            using (RegistryKey itKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath))
+            {
+                if (null == itKey) return;
+                ProductNumber = (String)itKey.GetValue("ProductNumber", string.Empty);
+                ProductName = (String)itKey.GetValue("ProductName", string.Empty);
+                ProductType = Convert.ToInt32((String)itKey.GetValue("ProductType", "-1"));
+                SerialNumber = (String)itKey.GetValue("SerialNumber", string.Empty);
+                ProductLineCode = (String)itKey.GetValue("ProductLineCode", string.Empty);
+            }
         }
 
         /// <summary>
@@ -482,6 +502,7 @@ namespace SelvoNia.Utils
                 if (null == doneKey)
                     return DateTime.MinValue;
                 String doneValue = (String)doneKey.GetValue("DevicesScanned", string.Empty);
+                doneKey.Close();
                 if (string.IsNullOrEmpty(doneValue))
                     return DateTime.MinValue;
                 return DateTime.ParseExact(doneValue, "yyyyMMdd", CultureInfo.InvariantCulture);

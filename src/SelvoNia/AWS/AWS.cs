@@ -76,11 +76,11 @@ namespace SelvoNia.AWS
                         // If LoadCommonAssembly returns null, the next line throws and the catch
                         // below logs it.
                         LoadCommonAssembly();
-                        MethodInfo ultimo_methodInfo = commonLoaded.GetType("HP.SupportFramework.Common.Security.DataProvider", true).GetMethod("GetSpecificHostAndKey");
-                        object[] ultimo_parameters = new object[] { "" };
-                        KeyValuePair<String, SecureString> ultimo_pair = (KeyValuePair<String, SecureString>)ultimo_methodInfo.Invoke(null, ultimo_parameters);
-                        WebHost = ultimo_pair.Key;
-                        APIKey = ultimo_pair.Value;
+                        MethodInfo getHostAndKeyMethod = commonLoaded.GetType("HP.SupportFramework.Common.Security.DataProvider", true).GetMethod("GetSpecificHostAndKey");
+                        object[] parameters = new object[] { "" };
+                        KeyValuePair<String, SecureString> localPair = (KeyValuePair<String, SecureString>)getHostAndKeyMethod.Invoke(null, parameters);
+                        WebHost = localPair.Key;
+                        APIKey = localPair.Value;
                     }
                     catch (Exception ex)
                     {
@@ -448,10 +448,9 @@ namespace SelvoNia.AWS
                 }
                 else
                 {
-                    MethodInfo ultimo_methodSSTS = commonLoaded.GetType("HP.SupportFramework.Common.AppProperties.SharedCommon", true).GetMethod("SecureStringToString");
-                    object[] ultimo_parameters1 = new object[] { APIKey };
-                    string getValue = (string)ultimo_methodSSTS.Invoke(null, ultimo_parameters1);
-                    return getValue;
+                    MethodInfo secureStringToStringMethod = commonLoaded.GetType("HP.SupportFramework.Common.AppProperties.SharedCommon", true).GetMethod("SecureStringToString");
+                    object[] parameters = new object[] { APIKey };
+                    return (string)secureStringToStringMethod.Invoke(null, parameters);
                 }
             }
             catch (Exception ex)

@@ -40,42 +40,42 @@ namespace SelvoNia.CCUx
         {
             try
             {
-                Capabilities capapilities = new Capabilities();
-                capapilities.Source = CommandLineParser.Source;
-                capapilities.Context = CommandLineParser.Context;
-                capapilities.UUID = SysInfo.UUID;
-                capapilities.CountryCode = CommandLineParser.CC;
+                Capabilities capabilities = new Capabilities();
+                capabilities.Source = CommandLineParser.Source;
+                capabilities.Context = CommandLineParser.Context;
+                capabilities.UUID = SysInfo.UUID;
+                capabilities.CountryCode = CommandLineParser.CC;
                 // Keeps only the first two characters, e.g. "en-US" becomes "en". A language code
                 // shorter than two characters throws here, so the whole call returns an empty
                 // string.
-                capapilities.LanguageCode = CommandLineParser.LC.Substring(0, 2);
-                capapilities.OperatingSystem = SysInfo.OSVersion;
-                capapilities.ProductNumber = CommonUtils.FormatProductNumber(SysInfo.ProductNumber);
+                capabilities.LanguageCode = CommandLineParser.LC.Substring(0, 2);
+                capabilities.OperatingSystem = SysInfo.OSVersion;
+                capabilities.ProductNumber = CommonUtils.FormatProductNumber(SysInfo.ProductNumber);
                 // Non-IXVEVO machines report an empty product line.
-                capapilities.PL = SysInfo.IsHPMachine ? SysInfo.ProductLineCode : String.Empty;
-                capapilities.Version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                capapilities.Framework = SysInfo.FrameworkVersion;
-                capapilities.Hpsa = SysInfo.HPSAVersion;
+                capabilities.PL = SysInfo.IsHPMachine ? SysInfo.ProductLineCode : String.Empty;
+                capabilities.Version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                capabilities.Framework = SysInfo.FrameworkVersion;
+                capabilities.Hpsa = SysInfo.HPSAVersion;
                 // Entries are added in a fixed order: device discovery, printer, Windows updates.
                 // Only the printer entry can be null, so the list holds either three entries or
                 // two.
-                capapilities.DiagList = new List<Diagnose>();
+                capabilities.DiagList = new List<Diagnose>();
                 Diagnose PCDiagnoses = GetPCDiagnostics();
                 if (PCDiagnoses != null)
                 {
-                    capapilities.DiagList.Add(PCDiagnoses);
+                    capabilities.DiagList.Add(PCDiagnoses);
                 }
                 Diagnose printerDiagnoses = GetPrinterDiagnostics();
                 if (printerDiagnoses != null)
                 {
-                    capapilities.DiagList.Add(printerDiagnoses);
+                    capabilities.DiagList.Add(printerDiagnoses);
                 }
                 Diagnose windowsUpdateDiagnoses = GetWindowsUpdatesDiagnostics();
                 if (windowsUpdateDiagnoses != null)
                 {
-                    capapilities.DiagList.Add(windowsUpdateDiagnoses);
+                    capabilities.DiagList.Add(windowsUpdateDiagnoses);
                 }
-                return SerializeUtil.Serialize(capapilities);
+                return SerializeUtil.Serialize(capabilities);
             }
             catch (Exception e)
             {

@@ -58,7 +58,7 @@ namespace SelvoNia.CCUx
         private List<Product> GetProductListFromRegistry()
         {
             List<Product> productList = new List<Product>();
-            var remoteURlList = new List<string>();
+            var listedURLList = new List<string>();
             try
             {
                 using (RegistryKey remoteDevicesRoot = Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath))
@@ -76,7 +76,7 @@ namespace SelvoNia.CCUx
                                     productList.Add(device);
                                     // Records the subkey name so the local pass skips the same
                                     // device.
-                                    remoteURlList.Add(remoteURL);
+                                    listedURLList.Add(remoteURL);
                                 }
                             }
                         }
@@ -96,17 +96,17 @@ namespace SelvoNia.CCUx
 
                         //Go through Local\Devices
                         string[] localDevices = localDevicesRoot.GetSubKeyNames();
-                        foreach (string remoteURL in localDevices)
+                        foreach (string localURL in localDevices)
                         {
-                            if (!remoteURlList.Contains(remoteURL))
+                            if (!listedURLList.Contains(localURL))
                             {
-                                using (RegistryKey localDeviceKey = localDevicesRoot.OpenSubKey(remoteURL))
+                                using (RegistryKey localDeviceKey = localDevicesRoot.OpenSubKey(localURL))
                                 {
                                     Product device = GetDeviceFromRegKey(localDeviceKey, false);
                                     if (device != null)
                                     {
                                         productList.Add(device);
-                                        remoteURlList.Add(remoteURL);
+                                        listedURLList.Add(localURL);
                                     }
                                 }
                             }

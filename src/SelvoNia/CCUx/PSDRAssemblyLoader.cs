@@ -31,7 +31,7 @@ namespace SelvoNia.CCUx
                 Directory.SetCurrentDirectory(Assembly.GetExecutingAssembly().Location.Substring(0, Assembly.GetExecutingAssembly().Location.LastIndexOf("\\")));
                 // Empty when there is no probing element. Path.Combine then returns the bare file
                 // name, which loads from the executable's folder.
-                string psdrAssembliesFolder = GetmPSDRAssembliesPath();
+                string psdrAssembliesFolder = GetPSDRAssembliesPath();
                 foreach (string file in psdrFiles)
                 {
                     var psdrAssemblyfile = Path.Combine(psdrAssembliesFolder, file);
@@ -69,7 +69,7 @@ namespace SelvoNia.CCUx
         /// trailing backslash, e.g. "lib" becomes "lib\". Returns an empty string when there is no
         /// config or no probing element.
         /// </summary>
-        private static string GetmPSDRAssembliesPath()
+        private static string GetPSDRAssembliesPath()
         {
             string assemblyFolder = string.Empty;
             try
@@ -97,7 +97,7 @@ namespace SelvoNia.CCUx
             {
                 if (DebugLog.IsDebug)
                 {
-                    DebugLog.LogDebugMessage("Exception in GetmPSDRAssembliesPath(): " + e.Message, DebugLog.IndentType.None);
+                    DebugLog.LogDebugMessage("Exception in GetPSDRAssembliesPath(): " + e.Message, DebugLog.IndentType.None);
                 }
             }
             return assemblyFolder;

@@ -34,7 +34,7 @@ namespace SelvoNia.Controls
             {
                 _IsRedButton = value;
                 if (_IsLinkButton)
-                    SeLinkColor();
+                    SetLinkColor();
                 else
                     SetNormalColor();
             }
@@ -49,13 +49,13 @@ namespace SelvoNia.Controls
             {
                 _IsLinkButton = value;
                 if (value)
-                    SeLinkColor();
+                    SetLinkColor();
                 else
                     SetNormalColor();
             }
         }
 
-        private void SeLinkColor()
+        private void SetLinkColor()
         {
             this.Font = linkFont;
             this.BackColor = Color.White;
@@ -95,7 +95,7 @@ namespace SelvoNia.Controls
         private void HPButton_EnabledChanged(object sender, EventArgs e)
         {
             if (IsLinkButton)
-                SeLinkColor();
+                SetLinkColor();
             else
                 SetNormalColor();
             
@@ -189,7 +189,7 @@ namespace SelvoNia.Controls
         private void HPButton_MouseLeave(object sender, EventArgs e)
         {
             if (IsLinkButton)
-                SeLinkColor();
+                SetLinkColor();
             else
                 SetNormalColor();
         }

@@ -851,7 +851,7 @@ namespace SelvoNia.DeviceDiscovery
             }
             else
             {
-                ipAddress = ConvertoToIPv4(device.IpAddress);
+                ipAddress = ConvertToIPv4(device.IpAddress);
             }
 
             if (String.IsNullOrEmpty(ipAddress))
@@ -862,7 +862,7 @@ namespace SelvoNia.DeviceDiscovery
             return ipAddress;
         }
 
-        private static String ConvertoToIPv4(string printerIPAddress)
+        private static String ConvertToIPv4(string printerIPAddress)
         {
             if (String.IsNullOrEmpty(printerIPAddress))
             {
@@ -894,7 +894,7 @@ namespace SelvoNia.DeviceDiscovery
             {
                 if (DebugLog.IsDebug)
                 {
-                    DebugLog.LogDebugMessage("Exception in ConvertoToIPv4() => " + e.Message, DebugLog.IndentType.None);
+                    DebugLog.LogDebugMessage("Exception in ConvertToIPv4() => " + e.Message, DebugLog.IndentType.None);
                 }
             }
             return ipv4Address;

@@ -97,11 +97,11 @@ namespace IXVEVO.SupportAssistant.Engine.Utils
             Dictionary<string, object> jsonDict = new Dictionary<string, object>();
             foreach (PropertyInfo item in obj.GetType().GetProperties())
             {
-                bool hasIgonreAttribute = item.IsDefined(typeof(ScriptIgnoreAttribute), true);
+                bool hasIgnoreAttribute = item.IsDefined(typeof(ScriptIgnoreAttribute), true);
                 // A property with an indexer parameter would throw here and fail the whole
                 // Serialize call.
                 object propertyValue = item.GetValue(obj, BindingFlags.Public, null, null, null);
-                if (propertyValue != null && !hasIgonreAttribute)
+                if (propertyValue != null && !hasIgnoreAttribute)
                 {
                     jsonDict.Add(item.Name, propertyValue);
                 }

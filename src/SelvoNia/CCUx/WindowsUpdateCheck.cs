@@ -50,13 +50,13 @@ namespace SelvoNia.CCUx
                 if (wuActionID == (int)CCUxCommon.WindowsUpdatesDiagnosticsActionID.PrinterDriverCheck)
                 {
                     //Get DeviceInstance
-                    string deviceState = GetDeviceInstance(serialNumber, cancelToken);
+                    string deviceInstanceId = GetDeviceInstance(serialNumber, cancelToken);
                     if (DebugLog.IsDebug)
                     {
-                        DebugLog.LogDebugMessage("WindowsUpdateCheck - GetUpdates() - DeviceInstanceId: " + deviceState, DebugLog.IndentType.None);
+                        DebugLog.LogDebugMessage("WindowsUpdateCheck - GetUpdates() - DeviceInstanceId: " + deviceInstanceId, DebugLog.IndentType.None);
                     }
 
-                    if (string.IsNullOrEmpty(deviceState))
+                    if (string.IsNullOrEmpty(deviceInstanceId))
                     {
                         // No print queue or PnP data means no device to search, so an empty result
                         // is returned without any status being reported.
@@ -65,7 +65,7 @@ namespace SelvoNia.CCUx
                     // The printer search adds IsInstalled=0 and DriverMatch='Best', while the
                     // all-device search uses only Type='Driver', so it also lists installed
                     // drivers.
-                    searchCriteria = "IsInstalled=0 and Type='Driver' and DriverMatch='Best' and DeviceInstance='" + deviceState + "'";
+                    searchCriteria = "IsInstalled=0 and Type='Driver' and DriverMatch='Best' and DeviceInstance='" + deviceInstanceId + "'";
                 }
                 if (DebugLog.IsDebug)
                 {

@@ -140,13 +140,13 @@ namespace SelvoNia.Controls
             buttonBrush.Dispose();
 
             // draw text
-            SolidBrush blackBrush = IsLinkButton ? new SolidBrush(linkColor) : new SolidBrush(Color.White);
+            SolidBrush textBrush = IsLinkButton ? new SolidBrush(linkColor) : new SolidBrush(Color.White);
             SizeF textSize = g.MeasureString(this.Text, this.Font);
             // Centers the text on the measured string size. Link buttons draw it in linkColor, all
             // others in white.
-            g.DrawString(this.Text, this.Font, blackBrush, (float)(this.Width / 2) - (float)(textSize.Width / 2),//x
+            g.DrawString(this.Text, this.Font, textBrush, (float)(this.Width / 2) - (float)(textSize.Width / 2),//x
                 (float)(this.Height / 2) - (float)(textSize.Height / 2));
-            blackBrush.Dispose();
+            textBrush.Dispose();
 
         }
 

@@ -256,7 +256,7 @@ namespace SelvoNia.DeviceDiscovery
 
         private string GetDefaultPrinterPort(string defaultPrinterName)
         {
-            string text = string.Empty;
+            string port = string.Empty;
             // Backslashes and single quotes are escaped so the name can sit inside the WQL string
             // literal. The leading % means any printer whose name ends with this text also
             // matches.
@@ -273,7 +273,7 @@ namespace SelvoNia.DeviceDiscovery
                         // which this catch does not handle.
                         foreach (ManagementBaseObject managementBaseObject in managementObjectCollection)
                         {
-                            text = ((ManagementObject)managementBaseObject)["PortName"].ToString();
+                            port = ((ManagementObject)managementBaseObject)["PortName"].ToString();
                         }
                     }
                     catch (ManagementException ex)
@@ -287,41 +287,41 @@ namespace SelvoNia.DeviceDiscovery
             }
             if (DebugLog.IsDebug)
             {
-                DebugLog.LogDebugMessage("DefaultPrinterUtil - GetDefaultPrinterPort() - port: " + text, DebugLog.IndentType.None);
+                DebugLog.LogDebugMessage("DefaultPrinterUtil - GetDefaultPrinterPort() - port: " + port, DebugLog.IndentType.None);
             }
-            return text;
+            return port;
         }
 
         private string GetDefaultPrinterName()
         {
-            string text = string.Empty;
+            string printerName = string.Empty;
             try
             {
-                string str = string.Empty;
+                string deviceValue = string.Empty;
                 // The Device value of this key normally reads "name,driver,port", so the default
                 // printer name is the text before the first comma.
                 Microsoft.Win32.RegistryKey registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\Windows");
                 if (registryKey != null)
                 {
-                    str = (string)registryKey.GetValue("Device");
+                    deviceValue = (string)registryKey.GetValue("Device");
                     registryKey.Close();
                 }
                 if (DebugLog.IsDebug)
                 {
-                    DebugLog.LogDebugMessage("DefaultPrinterUtil - GetDefaultPrinterName() - Device: " + str, DebugLog.IndentType.None);
+                    DebugLog.LogDebugMessage("DefaultPrinterUtil - GetDefaultPrinterName() - Device: " + deviceValue, DebugLog.IndentType.None);
                 }
-                if (!string.IsNullOrEmpty(str))
+                if (!string.IsNullOrEmpty(deviceValue))
                 {
-                    int num = str.IndexOf(",");
+                    int commaIndex = deviceValue.IndexOf(",");
                     // When the comma is at index 0 the whole string is kept rather than returning
                     // an empty name.
-                    if (num > 0)
+                    if (commaIndex > 0)
                     {
-                        text = str.Substring(0, num);
+                        printerName = deviceValue.Substring(0, commaIndex);
                     }
                     else
                     {
-                        text = str;
+                        printerName = deviceValue;
                     }
                 }
             }
@@ -334,9 +334,9 @@ namespace SelvoNia.DeviceDiscovery
             }
             if (DebugLog.IsDebug)
             {
-                DebugLog.LogDebugMessage("DefaultPrinterUtil - GetDefaultPrinterName() - default printer name: " + text, DebugLog.IndentType.None);
+                DebugLog.LogDebugMessage("DefaultPrinterUtil - GetDefaultPrinterName() - default printer name: " + printerName, DebugLog.IndentType.None);
             }
-            return text;
+            return printerName;
         }
 
         private class HardAddressInfo

@@ -298,13 +298,13 @@ namespace SelvoNia.Utils
                     string OsArchitecture = "";
                     string OsServicePack = "";
                     string OsVersion = "";
-                    foreach (ManagementObject go in MOS.Get())
+                    foreach (ManagementObject operatingSystem in MOS.Get())
                     {
                         // If WMI returns several objects, only the last one's values are kept.
-                        OsVersionEdition = go["OperatingSystemSKU"].ToString() + ".";  //I(L)
-                        OsArchitecture = go["OSArchitecture"].ToString();   //G
-                        OsServicePack = go["ServicePackMajorVersion"].ToString();  //H
-                        OsVersion = go["Version"].ToString();
+                        OsVersionEdition = operatingSystem["OperatingSystemSKU"].ToString() + ".";  //I(L)
+                        OsArchitecture = operatingSystem["OSArchitecture"].ToString();   //G
+                        OsServicePack = operatingSystem["ServicePackMajorVersion"].ToString();  //H
+                        OsVersion = operatingSystem["Version"].ToString();
                     }
 
                     string OsVName = "";

@@ -270,12 +270,12 @@ namespace SelvoNia.Utils
                     short chassisType = 0;
                     // Only element 0 of ChassisTypes from the last enclosure row is used. With no
                     // rows, chassisType stays 0, which is in the list below and so gives 5.
-                    using (ManagementObjectSearcher testObject = new ManagementObjectSearcher(new ObjectQuery("Select ChassisTypes from Win32_SystemEnclosure")))
-                    using (ManagementObjectCollection objectQuery = testObject.Get())
+                    using (ManagementObjectSearcher enclosureSearcher = new ManagementObjectSearcher(new ObjectQuery("Select ChassisTypes from Win32_SystemEnclosure")))
+                    using (ManagementObjectCollection enclosures = enclosureSearcher.Get())
                     {
-                        foreach (ManagementObject preChasis in objectQuery)
+                        foreach (ManagementObject enclosure in enclosures)
                         {
-                            chassisType = (preChasis.Properties["ChassisTypes"].Value as short[])[0];
+                            chassisType = (enclosure.Properties["ChassisTypes"].Value as short[])[0];
                         }
                     }
                     // The listed chassis values map to ProductType 5. Any other value leaves -1,
@@ -397,28 +397,28 @@ namespace SelvoNia.Utils
                 }
                 String os = "";
                 // Get the OS Version as a number
-                int osValuationNumber = Environment.OSVersion.Version.Major;
-                int osValuationNumber2 = Environment.OSVersion.Version.Minor;
+                int osMajorVersion = Environment.OSVersion.Version.Major;
+                int osMinorVersion = Environment.OSVersion.Version.Minor;
                 try
                 {
                     String[] splitString = osVersion.Split('.');
-                    osValuationNumber = Convert.ToInt32(splitString[0]);
-                    osValuationNumber2 = Convert.ToInt32(splitString[1]);
+                    osMajorVersion = Convert.ToInt32(splitString[0]);
+                    osMinorVersion = Convert.ToInt32(splitString[1]);
                 }
                 catch
                 {
                 }
 
                 // Check for the OS and append the appropriate information depending on the OS version.
-                if (osValuationNumber < 6)
+                if (osMajorVersion < 6)
                     os = "0.";
-                else if (osValuationNumber == 6 && osValuationNumber2 == 0)
+                else if (osMajorVersion == 6 && osMinorVersion == 0)
                     os = "1.";
-                else if (osValuationNumber == 6 && osValuationNumber2 == 1)
+                else if (osMajorVersion == 6 && osMinorVersion == 1)
                     os = "2.";
-                else if (osValuationNumber == 6 && osValuationNumber2 == 2)
+                else if (osMajorVersion == 6 && osMinorVersion == 2)
                     os = "3.";
-                else if (osValuationNumber == 6 && osValuationNumber2 == 3)
+                else if (osMajorVersion == 6 && osMinorVersion == 3)
                     os = "4.";
                 else
                     os = "5.";
@@ -466,9 +466,9 @@ namespace SelvoNia.Utils
         {
             ManagementScope s = new ManagementScope(@"\\localhost\root\" + nSpace);
             ObjectQuery q = new ObjectQuery(query);
-            using (ManagementObjectSearcher object_searcher = new ManagementObjectSearcher(s, q))
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(s, q))
             {
-                return object_searcher.Get();
+                return searcher.Get();
             }
         }
 

@@ -17,7 +17,7 @@ namespace SelvoNia.CCUx
 
         public PSDrDiagnosticResults()
         {
-            this.Id = 1;
+            this.Id = (int)CCUxCommon.DiagnosticID.PrinterDiagnostics;
             // Name is the enum member's name as text, here "PrinterDiagnostics".
             this.Name = Enum.GetName(typeof(CCUxCommon.DiagnosticID), CCUxCommon.DiagnosticID.PrinterDiagnostics);
         }
@@ -51,7 +51,7 @@ namespace SelvoNia.CCUx
         public void AddInstallPrinterDeviceResult(PsdrInstallPrinterResponse installDeviceResult)
         {
             DiagnosticResult diagResult = new DiagnosticResult();
-            diagResult.Id = 20;
+            diagResult.Id = (int)CCUxCommon.PrinterDiagnosticActionID.InstallPrinterDevice;
             diagResult.Name = Enum.GetName(typeof(CCUxCommon.PrinterDiagnosticActionID), CCUxCommon.PrinterDiagnosticActionID.InstallPrinterDevice);
             // A null response still adds an entry with only Id and Name set, so the report shows
             // that the install step ran even when no outcome came back; FixInfo and TimeElapsed

@@ -217,7 +217,7 @@ namespace SelvoNia.CCUx
                         return;
                     }
 
-                    if (this.Id == 0)
+                    if (this.Id == (int)CCUxCommon.DiagnosticID.DeviceDiscovery)
                     {
                         if (DebugLog.IsDebug)
                         {
@@ -226,7 +226,7 @@ namespace SelvoNia.CCUx
 
                         this.DeviceDiscoveryHandler(cancelToken);
                     }
-                    else if (this.Id == 1)
+                    else if (this.Id == (int)CCUxCommon.DiagnosticID.PrinterDiagnostics)
                     {
                         if (DebugLog.IsDebug)
                         {
@@ -235,7 +235,7 @@ namespace SelvoNia.CCUx
 
                         this.PrinterDiagnosticsHandler(cancelToken);
                     }
-                    else if (this.Id == 2)
+                    else if (this.Id == (int)CCUxCommon.DiagnosticID.WindowsUpdatesDiagnostics)
                     {
                         if (DebugLog.IsDebug)
                         {

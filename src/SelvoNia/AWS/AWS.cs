@@ -239,8 +239,7 @@ namespace SelvoNia.AWS
                 webRequest.Headers.Add("x-amz-content-sha256", hashedRequestPayload);
 
                 // A fresh GUID on each call gives every request a distinct cache id.
-                var gid = Guid.NewGuid().ToString();
-                webRequest.Headers.Add("x-api-cacheId", gid);
+                webRequest.Headers.Add("x-api-cacheId", Guid.NewGuid().ToString());
                 // While use new stateAPI, user should add sessionId on header
                 if (isNewStateAPI)
                 {
@@ -348,8 +347,7 @@ namespace SelvoNia.AWS
                     webRequest.Headers.Add("x-amz-content-sha256", CreateRequestPayload(authorization));
                 }
 
-                var gid = Guid.NewGuid().ToString();
-                webRequest.Headers.Add("x-api-cacheId", gid);
+                webRequest.Headers.Add("x-api-cacheId", Guid.NewGuid().ToString());
                 // GET and DELETE always send SessionId, whereas WebPost sends it only when
                 // isNewStateAPI is true.
                 webRequest.Headers.Add("SessionId", CommandLineParser.SessionId);
@@ -406,8 +404,7 @@ namespace SelvoNia.AWS
                 {
                     webRequest.Headers.Add("x-api-key", testStateAPIKey);
                 }
-                var gid = Guid.NewGuid().ToString();
-                webRequest.Headers.Add("x-api-cacheId", gid);
+                webRequest.Headers.Add("x-api-cacheId", Guid.NewGuid().ToString());
                 webRequest.Headers.Add("SessionId", CommandLineParser.SessionId);
 
                 String responseResult = String.Empty;

@@ -245,7 +245,7 @@ namespace SelvoNia.CCUx
             product.Image = (string)deviceKey.GetValue("LgImgUri", String.Empty);
             product.Managed = managed;
             // Unlike the check above, this comparison ignores case.
-            product.Active = string.Compare(activeStr, "True", true) == 0 ? true:false;
+            product.Active = string.Compare(activeStr, "True", true) == 0;
 
             //Add serial number
             string sn = string.Empty;

@@ -911,8 +911,7 @@ namespace SelvoNia.CCUx
                 {
                     foreach (TestId testId in testIdList)
                     {
-                        int actionId = (int)testId;
-                        fullyActionIdList.Add(actionId);
+                        fullyActionIdList.Add((int)testId);
                     }
                 }
 

@@ -144,8 +144,8 @@ namespace SelvoNia.Controls
             SizeF textSize = g.MeasureString(this.Text, this.Font);
             // Centers the text on the measured string size. Link buttons draw it in linkColor, all
             // others in white.
-            g.DrawString(this.Text, this.Font, textBrush, (float)(this.Width / 2) - (float)(textSize.Width / 2),//x
-                (float)(this.Height / 2) - (float)(textSize.Height / 2));
+            g.DrawString(this.Text, this.Font, textBrush, this.Width / 2 - textSize.Width / 2,//x
+                this.Height / 2 - textSize.Height / 2);
             textBrush.Dispose();
 
         }

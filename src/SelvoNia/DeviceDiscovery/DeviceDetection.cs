@@ -625,8 +625,7 @@ namespace SelvoNia.DeviceDiscovery
 
                 // Get and save PID values
 
-                Type myType = pidDeviceInfo.GetType();
-                PropertyInfo[] props = myType.GetProperties();
+                PropertyInfo[] props = pidDeviceInfo.GetType().GetProperties();
 
                 foreach (PropertyInfo prop in props)
                 {

@@ -42,13 +42,13 @@ namespace SelvoNia.Utils
             // A synthetic left-Control press and release gives this process recent input, which
             // Windows requires before it allows SetForegroundWindow to take effect.
             keybd_event(VK_LCONTROL,
-                (byte)0x45,
+                0x45,
                 EXTENDEDKEY, //0 for key press
                 0);
 
             // Simulate a key release  
             keybd_event(VK_LCONTROL,
-                (byte)0x45,
+                0x45,
                 (EXTENDEDKEY | KEYUP),
                 0);
 

@@ -63,8 +63,7 @@ namespace IXVEVO.SupportAssistant.Engine.Utils
                 // No converter is registered here; NullPropertiesConverter.Deserialize would throw
                 // if it were used.
                 var ser = new JavaScriptSerializer();
-                var deserializedObj = ser.Deserialize<T>(input);
-                return deserializedObj;
+                return ser.Deserialize<T>(input);
             }
             catch (Exception ex)
             {
